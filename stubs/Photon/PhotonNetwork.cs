@@ -10,6 +10,17 @@ namespace Photon.Pun
     {
         private static readonly List<object> Targets = new List<object>();
 
+        static PhotonNetwork()
+        {
+            UnityEngine.Host.WorldReset += () =>
+            {
+                lock (Targets)
+                    Targets.Clear();
+                CurrentRoom = null;
+                LocalPlayer = null;
+            };
+        }
+
         public static Player LocalPlayer { get; private set; }
 
         public static Room CurrentRoom { get; private set; }
