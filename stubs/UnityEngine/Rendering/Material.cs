@@ -57,19 +57,13 @@ namespace UnityEngine
 
         public float GetFloat(int nameID) => _floats.TryGetValue(nameID, out float value) ? value : 0f;
 
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-
         public void SetColor(int nameID, Color value) => _colors[nameID] = value;
-
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
 
         public Color GetColor(int nameID) => _colors.TryGetValue(nameID, out var value) ? value : default;
 
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
 
         public void SetTexture(int nameID, Texture value) => _textures[nameID] = value;
-
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
 
         public Texture GetTexture(int nameID) => _textures.TryGetValue(nameID, out var value) ? value : null;
 

@@ -1,6 +1,5 @@
-// Stand-in for UnityEngine's Renderer, MeshRenderer and MeshFilter: materials, shadow mode and world bounds.
+// Stand-in for UnityEngine's Renderer, MeshRenderer and MeshFilter: shared materials, shadow mode and world bounds.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
@@ -18,8 +17,6 @@ namespace UnityEngine
     public partial class Renderer : Component
     {
         Material[] _materials = Array.Empty<Material>();
-        // The slots that already hold this renderer's own copy; a copied renderer makes its own.
-        [NonSerialized] HashSet<Material> _instances = new();
 
         public bool enabled { get; set; } = true;
 
@@ -40,32 +37,6 @@ namespace UnityEngine
         {
             get => (Material[])_materials.Clone();
             set => _materials = (Material[])value.Clone();
-        }
-
-        // The renderer's own copy of its first material, made on first use.
-        public Material material
-        {
-            get => _materials.Length > 0 ? Own(0) : null;
-            set => sharedMaterial = value;
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < _materials.Length; i++) Own(i);
-                return (Material[])_materials.Clone();
-            }
-            set => sharedMaterials = value;
-        }
-
-        Material Own(int slot)
-        {
-            var shared = _materials[slot];
-            if (shared == null || (_instances ??= new()).Contains(shared)) return shared;
-            var copy = new Material(shared) { name = shared.name + " (Instance)" };
-            _instances.Add(copy);
-            return _materials[slot] = copy;
         }
 
         // The world box around the corners of the mesh's own box, through the transform.
@@ -97,30 +68,6 @@ namespace UnityEngine
 
     public partial class MeshFilter : Component
     {
-        Mesh _sharedMesh;
-        [NonSerialized] Mesh _ownMesh;
-
-        public Mesh sharedMesh
-        {
-            get => _sharedMesh;
-            set => _sharedMesh = value;
-        }
-
-        // The filter's own copy of its mesh, made on first use, as in Unity.
-        public Mesh mesh
-        {
-            get
-            {
-                if (_sharedMesh == null) return null;
-                if (_sharedMesh != _ownMesh)
-                {
-                    _ownMesh = Instantiate(_sharedMesh);
-                    _ownMesh.name = _sharedMesh.name + " Instance";
-                    _sharedMesh = _ownMesh;
-                }
-                return _ownMesh;
-            }
-            set => _sharedMesh = value;
-        }
+        public Mesh sharedMesh { get; set; }
     }
 }
