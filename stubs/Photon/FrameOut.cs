@@ -1,7 +1,7 @@
 // Stand-in for Photon Voice's FrameOut<T>: one decoded frame of samples, or the end of the stream.
 namespace Photon.Voice
 {
-    public class FrameOut<T>
+    public partial class FrameOut<T>
     {
         // Host: a frame of (interleaved) samples; endOfStream marks the stream's last frame.
         public FrameOut(T[] buf, bool endOfStream)

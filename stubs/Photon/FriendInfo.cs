@@ -1,7 +1,7 @@
 // Stand-in for Photon Realtime's FriendInfo: only named by the friend-list callback, which this host never raises.
 namespace Photon.Realtime
 {
-    public class FriendInfo
+    public partial class FriendInfo
     {
     }
 }

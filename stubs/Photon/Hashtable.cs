@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ExitGames.Client.Photon
 {
-    public class Hashtable : Dictionary<object, object>
+    public partial class Hashtable : Dictionary<object, object>
     {
     }
 }

@@ -6,7 +6,7 @@ using Photon.Realtime;
 
 namespace Photon.Pun
 {
-    public static class PhotonNetwork
+    public static partial class PhotonNetwork
     {
         private static readonly List<object> Targets = new List<object>();
 

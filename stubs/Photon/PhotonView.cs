@@ -4,11 +4,20 @@ using Photon.Realtime;
 
 namespace Photon.Pun
 {
-    public class PhotonView : UnityEngine.MonoBehaviour
+    public partial class PhotonView : UnityEngine.MonoBehaviour
     {
         private static readonly Dictionary<int, PhotonView> Views = new Dictionary<int, PhotonView>();
 
         private int _viewId;
+
+        static PhotonView()
+        {
+            UnityEngine.Host.WorldReset += () =>
+            {
+                lock (Views)
+                    Views.Clear();
+            };
+        }
 
         // Host: setting the id registers this view under it, so Find returns it.
         public int ViewID

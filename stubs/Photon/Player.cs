@@ -4,7 +4,7 @@ using Photon.Pun;
 
 namespace Photon.Realtime
 {
-    public class Player
+    public partial class Player
     {
         // Host: makes a player with the given actor number (1, 2, ... as Photon numbers them).
         public Player(int actorNumber)

@@ -3,7 +3,7 @@ using System;
 
 namespace Photon.Voice
 {
-    public class RemoteVoiceLink
+    public partial class RemoteVoiceLink
     {
         // Host: a stream with the given format.
         public RemoteVoiceLink(VoiceInfo info)

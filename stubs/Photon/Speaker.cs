@@ -4,7 +4,7 @@ using Photon.Voice;
 
 namespace Photon.Voice.Unity
 {
-    public class Speaker : UnityEngine.MonoBehaviour
+    public partial class Speaker : UnityEngine.MonoBehaviour
     {
         public RemoteVoiceLink RemoteVoice { get; private set; }
 
