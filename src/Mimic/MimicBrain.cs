@@ -1251,7 +1251,7 @@ internal sealed class MimicBrain : MonoBehaviour
 			if (Mathf.Abs(hitPosition.y - position.y) > 0.5f) continue;
 			// A step back may not bring the monster closer to the victim than now, nor inside
 			// keepMin.
-			if (hasVictim && Vector3.Distance(hitPosition, victimPoint) < Mathf.Min(distance, _keepMin)) continue;
+			if (hasVictim && Vector3.Distance(hitPosition, victimPoint) < Mathf.Max(distance, _keepMin)) continue;
 
 			if (PathOk(position, hitPosition, 2f, null))
 			{
