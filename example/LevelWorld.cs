@@ -23,6 +23,14 @@ namespace evderix.Example
             Generate(Rooms, Vector3.zero);
         }
 
+        // What a player would see on the walls: the pieces the plug-in hung under the level.
+        public static void Show()
+        {
+            foreach (Transform piece in LevelGenerator.Instance.LevelParent.transform)
+                if (piece.GetComponent<MeshRenderer>() is { } shown)
+                    System.Console.WriteLine($"[Wall] {piece.name} at {piece.position} showing {shown.sharedMaterial.mainTexture.name}");
+        }
+
         // The level the game would generate, its rooms starting at the offset; Generated is set
         // once everything is in place.
         public static LevelGenerator Generate(int rooms, Vector3 offset)

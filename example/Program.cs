@@ -23,7 +23,9 @@ namespace evderix.Example
             VoiceWorld.Build();
             MimicWorld.Build();
 
-            Run(MimicWorld.Seconds);
+            Run(Frame);
+            LevelWorld.Show();
+            Run(MimicWorld.Seconds - Frame);
         }
 
         // Steps frames, giving each world its scripted part after every frame.

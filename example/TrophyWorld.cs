@@ -24,7 +24,6 @@ namespace evderix.Example
             var gilt = new Material(shader) { name = "Statue Gilt", color = new Color(0.9f, 0.8f, 0.4f) };
             gilt.mainTexture = new Texture2D(256, 256) { name = "Statue Gilt Albedo" };
             gilt.SetTexture("_BumpMap", new Texture2D(256, 256) { name = "Statue Gilt Normal" });
-            gilt.EnableKeyword("_NORMALMAP");
             var cube = Cube();
 
             // The base sits off-centre; the figure is one level deeper, under a turned body.

@@ -1,5 +1,4 @@
 // Stand-in for BepInEx's BaseUnityPlugin: a MonoBehaviour given a logger and a config file from its BepInPlugin attribute.
-using System;
 using System.IO;
 using System.Reflection;
 using BepInEx.Configuration;

@@ -1,4 +1,4 @@
-// Stand-in for BepInEx's BepInDependency attribute (named without "Attribute", as src reads BepInDependency.DependencyFlags): a plug-in this one needs, recorded only.
+// Stand-in for BepInEx's BepInDependency attribute (named without "Attribute", as src reads BepInDependency.DependencyFlags): a plug-in this one needs; nothing checks it here.
 using System;
 
 namespace BepInEx
@@ -9,16 +9,10 @@ namespace BepInEx
         public enum DependencyFlags
         {
             HardDependency = 1,
-            SoftDependency = 2,
         }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for BepInEx's BepInPlugin attribute: the plug-in's GUID, name and version.
+// Stand-in for BepInEx's BepInPlugin attribute: the plug-in's GUID and name (the version is not read here).
 using System;
 
 namespace BepInEx
@@ -10,11 +10,9 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 }

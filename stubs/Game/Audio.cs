@@ -21,13 +21,7 @@ public partial class AudioManager : MonoBehaviour
     public GameObject AudioDefault;
     public GameObject AudioFootstep;
 
-    // The low-pass logics of the sources in play.
     public List<AudioLowPassLogic> lowPassComponents = new();
-
-    static AudioManager()
-    {
-        Host.WorldReset += () => instance = null;
-    }
 
     void Awake()
     {
@@ -49,7 +43,6 @@ public partial class AudioLowPassLogic : MonoBehaviour
     public float CustomFalloff;
     public float LowPassMin = 1000f;
     public float LowPassMax = 20000f;
-    // Whether the source is muffled now.
     public bool LowPass;
 
     // Found by Setup; a copy of the object finds its own.
@@ -171,9 +164,6 @@ public partial class Materials : MonoBehaviour
     public enum Type
     {
         Normal,
-        Wood,
-        Stone,
-        Metal,
     }
 
     public enum SoundType
@@ -187,11 +177,6 @@ public partial class Materials : MonoBehaviour
 
     // The layers a footstep's floor is looked for on.
     public LayerMask LayerMask;
-
-    static Materials()
-    {
-        Host.WorldReset += () => Instance = null;
-    }
 
     void Awake()
     {

@@ -10,19 +10,12 @@ public partial class GameDirector : MonoBehaviour
     public enum gameState
     {
         Load,
-        Start,
         Main,
         Outro,
-        End,
     }
 
     public gameState currentState = gameState.Load;
     public List<PlayerAvatar> PlayerList = new();
-
-    static GameDirector()
-    {
-        Host.WorldReset += () => instance = null;
-    }
 
     void Awake()
     {
@@ -37,11 +30,6 @@ public partial class GameplayManager : MonoBehaviour
 
     public bool playerNames = true;
 
-    static GameplayManager()
-    {
-        Host.WorldReset += () => instance = null;
-    }
-
     void Awake()
     {
         instance = this;
@@ -55,11 +43,6 @@ public partial class Map : MonoBehaviour
 
     public bool Active;
 
-    static Map()
-    {
-        Host.WorldReset += () => Instance = null;
-    }
-
     void Awake()
     {
         Instance = this;
@@ -70,11 +53,6 @@ public partial class Map : MonoBehaviour
 public partial class SpectateCamera : MonoBehaviour
 {
     public static SpectateCamera instance;
-
-    static SpectateCamera()
-    {
-        Host.WorldReset += () => instance = null;
-    }
 
     void Awake()
     {
@@ -93,11 +71,6 @@ public partial class RoundDirector : MonoBehaviour
 
     public bool allExtractionPointsCompleted;
 
-    static RoundDirector()
-    {
-        Host.WorldReset += () => instance = null;
-    }
-
     void Awake()
     {
         instance = this;
@@ -109,11 +82,6 @@ public partial class EnvironmentDirector : MonoBehaviour
     public static EnvironmentDirector Instance;
 
     public bool AmbientLightOverrideShopFlashlight;
-
-    static EnvironmentDirector()
-    {
-        Host.WorldReset += () => Instance = null;
-    }
 
     void Awake()
     {

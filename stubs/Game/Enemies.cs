@@ -10,11 +10,6 @@ public partial class EnemyDirector : MonoBehaviour
     public List<EnemySetup> enemiesDifficulty2 = new();
     public List<EnemySetup> enemiesDifficulty3 = new();
 
-    static EnemyDirector()
-    {
-        Host.WorldReset += () => instance = null;
-    }
-
     void Awake()
     {
         instance = this;

@@ -12,11 +12,6 @@ public partial class LevelGenerator : MonoBehaviour
     public bool NavMeshReady;
     public Unity.AI.Navigation.NavMeshSurface NavMeshSurface;
 
-    static LevelGenerator()
-    {
-        Host.WorldReset += () => Instance = null;
-    }
-
     void Awake()
     {
         Instance = this;

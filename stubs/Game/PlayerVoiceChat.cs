@@ -19,11 +19,6 @@ public partial class PlayerVoiceChat : MonoBehaviour
     public AudioMixerGroup mixerMicrophoneSound;
     public float voiceTargetAudioSourceSpatialBlend = 1f;
 
-    static PlayerVoiceChat()
-    {
-        Host.WorldReset += () => instance = null;
-    }
-
     // The host gives the object its PhotonView (with its owner) before adding this component.
     void Awake()
     {

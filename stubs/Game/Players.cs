@@ -127,7 +127,6 @@ public partial class PlayerHealth : MonoBehaviour
     public Material healthMaterial;
     public Gradient healthMaterialColor;
 
-    // Lowers health; at zero the player is dead.
     public void Hurt(int damage, bool savingGrace, int enemyIndex, bool hurtByPlayer)
     {
         if (damage <= 0) return;
@@ -148,7 +147,6 @@ public partial class PlayerTumble : MonoBehaviour
         this.isTumbling = isTumbling;
     }
 
-    // Pushes a tumbling player.
     public void TumbleForce(Vector3 force)
     {
         if (!isTumbling) return;
@@ -166,11 +164,6 @@ public partial class PlayerController : MonoBehaviour
     public Collider col;
     public float playerOriginalMoveSpeed;
     public float MoveSpeed;
-
-    static PlayerController()
-    {
-        Host.WorldReset += () => instance = null;
-    }
 
     void Awake()
     {

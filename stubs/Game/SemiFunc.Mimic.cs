@@ -2,7 +2,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// The game's input actions.
 public enum InputKey
 {
     Grab,
@@ -54,7 +53,6 @@ public static partial class SemiFunc
         return found;
     }
 
-    // The level's points whose distance from the position lies between the two.
     public static List<LevelPoint> LevelPointGetWithinDistance(Vector3 position, float minDistance, float maxDistance)
     {
         var found = new List<LevelPoint>();
@@ -66,14 +64,12 @@ public static partial class SemiFunc
         return found;
     }
 
-    // The level's points: every live one in an active part of the scene.
     static IEnumerable<LevelPoint> LiveLevelPoints()
     {
         foreach (var point in Object.LiveOf<LevelPoint>())
             if (point.gameObject.activeInHierarchy) yield return point;
     }
 
-    // The layers that block a view: level geometry, players and physics objects.
     public static LayerMask LayerMaskGetVisionObstruct()
     {
         return LayerMask.GetMask("Default", "Player", "PhysGrabObject", "PhysGrabObjectCart", "PhysGrabObjectHinge");

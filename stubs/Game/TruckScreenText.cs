@@ -20,7 +20,6 @@ public partial class TruckScreenText : MonoBehaviour
 
     public static TruckScreenText instance;
 
-    // How long the screen takes to type one line.
     const float SecondsPerLine = 0.5f;
 
     public ScreenType screenType = ScreenType.Generic;
@@ -34,11 +33,6 @@ public partial class TruckScreenText : MonoBehaviour
     public int currentLineIndex;
 
     [NonSerialized] float _typed;
-
-    static TruckScreenText()
-    {
-        Host.WorldReset += () => instance = null;
-    }
 
     void Awake()
     {

@@ -14,12 +14,7 @@ public partial class ValuableVolume : MonoBehaviour
     // The size classes of valuables, smallest first.
     public enum Type
     {
-        Tiny,
-        Small,
-        Medium,
         Big,
-        Wide,
-        Tall,
         VeryTall,
     }
 }
@@ -63,7 +58,6 @@ public partial class PhysGrabObjectBoxCollider : MonoBehaviour
 // A prefab known by its resource path, or held in an asset bundle.
 public partial class PrefabRef
 {
-    public string PrefabName;
     public string ResourcePath;
     public Object Bundle;
 }

@@ -9,11 +9,6 @@ public partial class WorldSpaceUIParent : MonoBehaviour
     // A RectTransform object with a WorldSpaceUIPlayerName and its text.
     public GameObject playerNamePrefab;
 
-    static WorldSpaceUIParent()
-    {
-        Host.WorldReset += () => instance = null;
-    }
-
     void Awake()
     {
         instance = this;

@@ -1,4 +1,4 @@
-// Stand-in for Photon Realtime's FriendInfo: only named by the friend-list callback, which this host never raises.
+// Stand-in for Photon Realtime's FriendInfo: only named by src's friend-list callback, which this host never raises.
 namespace Photon.Realtime
 {
     public partial class FriendInfo

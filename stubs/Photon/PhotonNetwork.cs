@@ -27,7 +27,6 @@ namespace Photon.Pun
 
         public static bool InRoom => CurrentRoom != null;
 
-        // Merges the given properties into the local player's; targets are told OnPlayerPropertiesUpdate.
         public static bool SetPlayerCustomProperties(Hashtable customProperties)
         {
             var local = LocalPlayer;
@@ -50,12 +49,6 @@ namespace Photon.Pun
             lock (Targets)
                 if (target != null && !Targets.Contains(target))
                     Targets.Add(target);
-        }
-
-        public static void RemoveCallbackTarget(object target)
-        {
-            lock (Targets)
-                Targets.Remove(target);
         }
 
         // Host: the local player joins a new room with the others already in it; targets are told OnJoinedRoom.

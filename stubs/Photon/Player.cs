@@ -14,7 +14,6 @@ namespace Photon.Realtime
 
         public int ActorNumber { get; }
 
-        // The player this process plays as, i.e. the one PhotonNetwork.JoinRoom was given as local.
         public bool IsLocal => ReferenceEquals(this, PhotonNetwork.LocalPlayer);
 
         // The host may fill a remote player's properties directly.

@@ -1,6 +1,5 @@
 // Stand-in for Photon Voice's Unity Speaker: the component a remote stream is linked to.
 using System.Runtime.CompilerServices;
-using Photon.Voice;
 
 namespace Photon.Voice.Unity
 {

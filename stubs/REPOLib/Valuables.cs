@@ -21,7 +21,7 @@ namespace REPOLib.Modules
             string path = "Valuables/" + prefab.name;
             if (Registered.ContainsKey(path)) return null;
             Registered[path] = prefab;
-            return new PrefabRef { PrefabName = prefab.name, ResourcePath = path };
+            return new PrefabRef { ResourcePath = path };
         }
 
         internal static bool TryGet(string path, out GameObject prefab) =>

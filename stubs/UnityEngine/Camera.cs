@@ -7,16 +7,12 @@ namespace UnityEngine
     {
         // Vertical field of view in degrees.
         public float fieldOfView = 60f;
-        public float nearClipPlane = 0.3f;
         public float farClipPlane = 1000f;
-        // The size of the view on the screen.
         public int pixelWidth = 1920;
         public int pixelHeight = 1080;
 
-        // Width over height.
         public float aspect => pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f;
 
-        // The first enabled camera on an active object tagged MainCamera.
         public static Camera main
         {
             get

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Light and ParticleSystem: a light's switch and strength, a particle system's play state.
+// Stand-in for UnityEngine.Light and ParticleSystem: a light's strength, a particle system's settings (nothing here emits particles).
 namespace UnityEngine
 {
     public partial class Light : Behaviour
@@ -9,15 +9,12 @@ namespace UnityEngine
     public enum ParticleSystemStopBehavior
     {
         StopEmittingAndClear,
-        StopEmitting,
     }
 
     public partial class ParticleSystem : Component
     {
         bool _playOnAwake = true;
         bool _emissionEnabled = true;
-        bool _playing;
-        int _particleCount;
 
         // A view on the system's settings: writing through it changes the system.
         public struct MainModule
@@ -50,36 +47,13 @@ namespace UnityEngine
 
         public EmissionModule emission => new EmissionModule(this);
 
-        public bool isPlaying => _playing;
-
-        public int particleCount => _particleCount;
-
-        // Stand-in only: the host starts a system, which then holds one particle per emitting frame.
-        public void Play()
-        {
-            _playing = true;
-        }
-
+        // No system plays here, so stopping and clearing change nothing.
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
-            foreach (var system in Systems(withChildren))
-            {
-                system._playing = false;
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) system._particleCount = 0;
-            }
         }
 
         public void Clear(bool withChildren)
         {
-            foreach (var system in Systems(withChildren)) system._particleCount = 0;
-        }
-
-        ParticleSystem[] Systems(bool withChildren) =>
-            withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
-
-        internal override void HostTick(float deltaTime)
-        {
-            if (_playing && _emissionEnabled) _particleCount++;
         }
     }
 }

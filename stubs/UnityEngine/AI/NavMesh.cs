@@ -15,8 +15,6 @@ namespace UnityEngine.AI
     public partial struct NavMeshHit
     {
         public Vector3 position;
-        public float distance;
-        public bool hit;
     }
 
     public partial struct NavMeshQueryFilter
@@ -33,7 +31,6 @@ namespace UnityEngine.AI
 
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
 
-        // A copy of the path's points, from start to end.
         public Vector3[] corners => (Vector3[])_corners.Clone();
 
         internal void Set(List<Vector3> corners, NavMeshPathStatus status)
@@ -53,7 +50,7 @@ namespace UnityEngine.AI
             hit = default;
             var scene = NavScene.Take(filter.agentTypeID, filter.areaMask);
             if (scene == null || !scene.Floor(sourcePosition, maxDistance, maxDistance, out var floor)) return false;
-            hit = new NavMeshHit { position = floor, distance = Vector3.Distance(floor, sourcePosition), hit = true };
+            hit = new NavMeshHit { position = floor };
             return true;
         }
 

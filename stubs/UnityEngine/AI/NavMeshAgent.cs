@@ -7,9 +7,6 @@ namespace UnityEngine.AI
     public enum ObstacleAvoidanceType
     {
         NoObstacleAvoidance,
-        LowQualityObstacleAvoidance,
-        MedQualityObstacleAvoidance,
-        GoodQualityObstacleAvoidance,
         HighQualityObstacleAvoidance,
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Animator: a controller's parameters and their values (no clips are played).
+// Stand-in for UnityEngine.Animator: a controller's parameters (nothing reads their values, so none are kept; no clips are played).
 using System;
 using System.Collections.Generic;
 
@@ -6,10 +6,7 @@ namespace UnityEngine
 {
     public enum AnimatorControllerParameterType
     {
-        Float = 1,
-        Int = 3,
         Bool = 4,
-        Trigger = 9,
     }
 
     public partial class AnimatorControllerParameter
@@ -26,15 +23,11 @@ namespace UnityEngine
         public float speed = 1f;
 
         List<AnimatorControllerParameter> _parameters = new();
-        // Current values by name hash; bools and triggers as 0 or 1.
-        Dictionary<int, float> _values = new();
 
-        // Stand-in only: the host gives the animator's controller a parameter, at its default value.
+        // Stand-in only: the host gives the animator's controller a parameter.
         public void AddParameter(string name, AnimatorControllerParameterType type)
         {
-            var parameter = new AnimatorControllerParameter { name = name, type = type };
-            _parameters.Add(parameter);
-            _values[parameter.nameHash] = 0f;
+            _parameters.Add(new AnimatorControllerParameter { name = name, type = type });
         }
 
         // Copies, as the controller's own list is not handed out.
@@ -67,14 +60,17 @@ namespace UnityEngine
             }
         }
 
-        public void SetBool(int id, bool value) => Set(id, AnimatorControllerParameterType.Bool, value ? 1f : 0f);
+        // As in Unity, a parameter that does not exist or has another type is not set (a warning).
+        public void SetBool(int id, bool value)
+        {
+            var p = Find(id);
+            if (p == null || p.type != AnimatorControllerParameterType.Bool)
+                Console.Error.WriteLine($"[Warning] Animator {name}: parameter {id} does not exist or is not a Bool.");
+        }
 
-        public bool GetBool(string name) => Get(StringToHash(name), AnimatorControllerParameterType.Bool) != 0f;
-
-        // Puts every parameter back to its default (the stand-in's parameters all start at 0 / false).
+        // No values are kept, so there is nothing to put back.
         public void Rebind()
         {
-            foreach (var p in _parameters) _values[p.nameHash] = 0f;
         }
 
         // The stand-in has no clips, so evaluating the controller poses nothing.
@@ -87,25 +83,6 @@ namespace UnityEngine
             foreach (var p in _parameters)
                 if (p.nameHash == id) return p;
             return null;
-        }
-
-        // As in Unity, a parameter that does not exist or has another type is not set (a warning).
-        void Set(int id, AnimatorControllerParameterType type, float value)
-        {
-            var p = Find(id);
-            if (p == null || p.type != type)
-            {
-                Console.Error.WriteLine($"[Warning] Animator {name}: parameter {id} does not exist or is not a {type}.");
-                return;
-            }
-            _values[id] = value;
-        }
-
-        float Get(int id, AnimatorControllerParameterType type)
-        {
-            var p = Find(id);
-            if (p == null || p.type != type) return 0f;
-            return _values.TryGetValue(id, out var v) ? v : 0f;
         }
     }
 }

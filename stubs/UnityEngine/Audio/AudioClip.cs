@@ -14,8 +14,6 @@ namespace UnityEngine
 
         public int samples => _samples;
 
-        public int channels => _channels;
-
         public int frequency => _frequency;
 
         public float length => _frequency > 0 ? (float)_samples / _frequency : 0f;

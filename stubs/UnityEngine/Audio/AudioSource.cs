@@ -8,14 +8,11 @@ namespace UnityEngine
     public enum AudioRolloffMode
     {
         Logarithmic,
-        Linear,
-        Custom,
     }
 
     public enum AudioSourceCurveType
     {
         CustomRolloff,
-        SpatialBlend,
         ReverbZoneMix,
         Spread,
     }
@@ -23,8 +20,6 @@ namespace UnityEngine
     public enum AudioVelocityUpdateMode
     {
         Auto,
-        Fixed,
-        Dynamic,
     }
 
     public partial class AudioListener : Behaviour
@@ -79,7 +74,6 @@ namespace UnityEngine
 
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => _curves[type] = curve;
 
-        // The curve set for that type, or null when none was set.
         public AnimationCurve GetCustomCurve(AudioSourceCurveType type) =>
             _curves.TryGetValue(type, out var curve) ? curve : null;
 
@@ -93,7 +87,6 @@ namespace UnityEngine
             }
         }
 
-        // The play position of clip, in samples.
         public int timeSamples
         {
             get
@@ -118,8 +111,6 @@ namespace UnityEngine
             if (_position >= clip.samples) _position = 0f;
             if (announce) Console.WriteLine($"[Sound] {clip.name}");
         }
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {

@@ -25,17 +25,9 @@ namespace UnityEngine
             set => _gameObject.name = value;
         }
 
-        public string tag
-        {
-            get => _gameObject.tag;
-            set => _gameObject.tag = value;
-        }
-
         public bool CompareTag(string tag) => _gameObject.CompareTag(tag);
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-
-        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
 
         public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
 
@@ -118,8 +110,6 @@ namespace UnityEngine
                 Console.Error.WriteLine($"[Exception] {GetType().Name}.{message}: {e.InnerException}");
             }
         }
-
-        internal bool Has(string message) => MessageOf(GetType(), message) != null;
 
         internal void Activate()
         {

@@ -33,8 +33,6 @@ namespace UnityEngine
 
         public Transform transform => (Transform)Components[0];
 
-        public GameObject gameObject => this;
-
         public int layer
         {
             get => _layer;
@@ -90,8 +88,6 @@ namespace UnityEngine
             return list;
         }
 
-        // ---- components ----
-
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type type)
@@ -107,13 +103,6 @@ namespace UnityEngine
             foreach (var c in Components)
                 if (c is T t && !c.Destroyed) return t;
             return default;
-        }
-
-        public Component GetComponent(Type type)
-        {
-            foreach (var c in Components)
-                if (type.IsInstanceOfType(c) && !c.Destroyed) return c;
-            return null;
         }
 
         public bool TryGetComponent<T>(out T component)
@@ -165,8 +154,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        // ---- destroying ----
 
         internal override void DestroyNow()
         {

@@ -19,7 +19,6 @@ namespace UnityEngine
         // Things the other stand-ins forget when the host starts a new world.
         public static event Action WorldReset;
 
-        // One frame: Start, Update, agents and audio, LateUpdate, then the destroys that are due.
         public static void Step(float deltaTime)
         {
             Time.deltaTime = deltaTime;
@@ -49,7 +48,6 @@ namespace UnityEngine
             }
         }
 
-        // Runs frames of the given length for the given number of seconds.
         public static void Run(float seconds, float deltaTime = 0.05f)
         {
             for (float t = 0f; t < seconds - 1e-4f; t += deltaTime) Step(deltaTime);

@@ -9,14 +9,7 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
         DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61,
     }
 
@@ -48,15 +41,13 @@ namespace UnityEngine
             set => _hideFlags = value;
         }
 
-        public int GetInstanceID() => _id;
-
         public override string ToString() => Destroyed ? "null" : $"{_name} ({GetType().Name})";
 
         public override bool Equals(object other) => ReferenceEquals(this, other);
 
         public override int GetHashCode() => _id;
 
-        // Unity's null rule: a destroyed object equals null and is false as a bool.
+        // Unity's null rule: a destroyed object equals null.
         static bool IsNull(Object o) => ReferenceEquals(o, null) || o.Destroyed;
 
         public static bool operator ==(Object a, Object b)
@@ -68,18 +59,12 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static implicit operator bool(Object o) => !IsNull(o);
-
-        // ---- the live objects ----
-
         internal static IEnumerable<T> LiveOf<T>() where T : Object
         {
             Live.RemoveAll(o => o.Destroyed);
             foreach (var o in Live.ToArray())
                 if (o is T t && !o.Destroyed) yield return t;
         }
-
-        // ---- Instantiate ----
 
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original, null);
 
@@ -225,8 +210,6 @@ namespace UnityEngine
                     return value;
             }
         }
-
-        // ---- Destroy ----
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
 

@@ -12,13 +12,7 @@ namespace UnityEngine
         Quaternion _localRotation = Quaternion.identity;
         Vector3 _localScale = Vector3.one;
 
-        public Transform parent
-        {
-            get => _parent;
-            set => SetParent(value, true);
-        }
-
-        public Transform root => _parent == null ? this : _parent.root;
+        public Transform parent => _parent;
 
         public int childCount => _children.Count;
 
@@ -51,8 +45,6 @@ namespace UnityEngine
             }
             return at;
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -94,8 +86,6 @@ namespace UnityEngine
         // A fresh copy's root still points at the original's parent, which does not list it.
         internal void DetachForCopy() => _parent = null;
 
-        // ---- placement ----
-
         public Vector3 localPosition
         {
             get => _localPosition;
@@ -132,11 +122,7 @@ namespace UnityEngine
             set => _localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
 
@@ -149,8 +135,6 @@ namespace UnityEngine
         public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 up => rotation * Vector3.up;
-
-        public Vector3 right => rotation * Vector3.right;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -166,10 +150,6 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
 
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     }
 
     public sealed class RectTransform : Transform

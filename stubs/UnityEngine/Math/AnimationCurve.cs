@@ -6,11 +6,6 @@ namespace UnityEngine
     // A key on a curve; the tangents are slopes (value per unit of time).
     public struct Keyframe
     {
-        public Keyframe(float time, float value)
-            : this(time, value, 0f, 0f)
-        {
-        }
-
         public Keyframe(float time, float value, float inTangent, float outTangent)
         {
             this.time = time;
@@ -19,35 +14,26 @@ namespace UnityEngine
             this.outTangent = outTangent;
         }
 
-        public float time { get; set; }
+        public float time { get; }
 
-        public float value { get; set; }
+        public float value { get; }
 
-        public float inTangent { get; set; }
+        public float inTangent { get; }
 
-        public float outTangent { get; set; }
+        public float outTangent { get; }
     }
 
     // Cubic Hermite segments between keys, held at the first and last key's value beyond them;
     // an infinite tangent holds the earlier key's value across the segment (a step).
     public class AnimationCurve
     {
-        private Keyframe[] _keys;
+        private readonly Keyframe[] _keys;
 
+        // The host's way to give a curve keys; nothing in this world does yet.
         public AnimationCurve(params Keyframe[] keys)
         {
-            this.keys = keys;
-        }
-
-        public Keyframe[] keys
-        {
-            get => (Keyframe[])_keys.Clone();
-            set
-            {
-                Keyframe[] copy = value == null ? Array.Empty<Keyframe>() : (Keyframe[])value.Clone();
-                Array.Sort(copy, (p, q) => p.time.CompareTo(q.time));
-                _keys = copy;
-            }
+            _keys = keys == null ? Array.Empty<Keyframe>() : (Keyframe[])keys.Clone();
+            Array.Sort(_keys, (p, q) => p.time.CompareTo(q.time));
         }
 
         public int length => _keys.Length;

@@ -15,23 +15,11 @@ namespace UnityEngine
             _extents = size * 0.5f;
         }
 
-        public Vector3 center
-        {
-            get => _center;
-            set => _center = value;
-        }
+        public Vector3 center => _center;
 
-        public Vector3 size
-        {
-            get => _extents * 2f;
-            set => _extents = value * 0.5f;
-        }
+        public Vector3 size => _extents * 2f;
 
-        public Vector3 extents
-        {
-            get => _extents;
-            set => _extents = value;
-        }
+        public Vector3 extents => _extents;
 
         public Vector3 min => _center - _extents;
 
@@ -43,7 +31,6 @@ namespace UnityEngine
             _center = min + _extents;
         }
 
-        // Grows the box just enough to hold the point.
         public void Encapsulate(Vector3 point)
         {
             Vector3 low = min;
@@ -51,16 +38,6 @@ namespace UnityEngine
             SetMinMax(
                 new Vector3(MathF.Min(low.x, point.x), MathF.Min(low.y, point.y), MathF.Min(low.z, point.z)),
                 new Vector3(MathF.Max(high.x, point.x), MathF.Max(high.y, point.y), MathF.Max(high.z, point.z)));
-        }
-
-        // Inside or on the faces.
-        public bool Contains(Vector3 point)
-        {
-            Vector3 low = min;
-            Vector3 high = max;
-            return point.x >= low.x && point.x <= high.x
-                && point.y >= low.y && point.y <= high.y
-                && point.z >= low.z && point.z <= high.z;
         }
     }
 }

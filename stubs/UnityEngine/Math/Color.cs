@@ -19,13 +19,11 @@ namespace UnityEngine
             this.a = a;
         }
 
-        // Opaque.
         public Color(float r, float g, float b)
             : this(r, g, b, 1f)
         {
         }
 
-        // t is clamped to 0..1.
         public static Color Lerp(Color a, Color b, float t)
         {
             t = Mathf.Clamp01(t);
@@ -73,22 +71,11 @@ namespace UnityEngine
             new GradientAlphaKey(1f, 1f),
         };
 
-        public GradientColorKey[] colorKeys
-        {
-            get => (GradientColorKey[])_colorKeys.Clone();
-            set => _colorKeys = Sorted(value, k => k.time);
-        }
-
-        public GradientAlphaKey[] alphaKeys
-        {
-            get => (GradientAlphaKey[])_alphaKeys.Clone();
-            set => _alphaKeys = Sorted(value, k => k.time);
-        }
-
+        // The host's way to give a gradient keys; nothing in this world does yet.
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
-            this.colorKeys = colorKeys;
-            this.alphaKeys = alphaKeys;
+            _colorKeys = Sorted(colorKeys, k => k.time);
+            _alphaKeys = Sorted(alphaKeys, k => k.time);
         }
 
         public Color Evaluate(float time)

@@ -57,13 +57,11 @@ namespace UnityEngine
             return Clamp(value, 0f, 1f);
         }
 
-        // t is clamped to 0..1.
         public static float Lerp(float a, float b, float t)
         {
             return a + (b - a) * Clamp01(t);
         }
 
-        // Moves current toward target by at most maxDelta, never past it.
         public static float MoveTowards(float current, float target, float maxDelta)
         {
             float difference = target - current;
@@ -101,7 +99,6 @@ namespace UnityEngine
             return MathF.Atan2(y, x);
         }
 
-        // Halves go to the even neighbour.
         public static int RoundToInt(float f)
         {
             return (int)MathF.Round(f, MidpointRounding.ToEven);

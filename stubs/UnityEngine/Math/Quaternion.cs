@@ -176,7 +176,6 @@ namespace UnityEngine
                 lhs.w * rhs.w - lhs.x * rhs.x - lhs.y * rhs.y - lhs.z * rhs.z);
         }
 
-        // The point turned by the rotation.
         public static Vector3 operator *(Quaternion rotation, Vector3 point)
         {
             // v + 2w (u x v) + 2 u x (u x v), with u the vector part.

@@ -9,7 +9,6 @@ namespace UnityEngine
         // The body on this object or the nearest parent, as a collider joins the closest one above it.
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
-        // The world axis-aligned box around the collider.
         public Bounds bounds => Box().Bounds;
 
         // The collider's volume in its own space; each kind says what box it takes.

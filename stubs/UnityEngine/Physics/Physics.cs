@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.Physics: ray, line, sphere-sweep and overlap queries over the scene's live colliders.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine

@@ -15,8 +15,6 @@ namespace UnityEngine
         public float distance;
         public Collider collider;
 
-        public Transform transform => collider != null ? collider.transform : null;
-
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Material: a shader with named float, colour and texture values and keywords.
+// Stand-in for UnityEngine.Material: a shader with named float, colour and texture values.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -11,14 +11,13 @@ namespace UnityEngine
         Dictionary<int, float> _floats = new();
         Dictionary<int, Color> _colors = new();
         Dictionary<int, Texture> _textures = new();
-        HashSet<string> _keywords = new();
 
         public Material(Shader shader)
         {
             this.shader = shader;
         }
 
-        // A copy with the source's shader, values and keywords; later changes stay on the copy.
+        // A copy with the source's shader and values; later changes stay on the copy.
         public Material(Material source)
         {
             name = source.name;
@@ -26,7 +25,6 @@ namespace UnityEngine
             _floats = new Dictionary<int, float>(source._floats);
             _colors = new Dictionary<int, Color>(source._colors);
             _textures = new Dictionary<int, Texture>(source._textures);
-            _keywords = new HashSet<string>(source._keywords);
         }
 
         public Shader shader { get; private set; }
@@ -67,9 +65,10 @@ namespace UnityEngine
 
         public Texture GetTexture(int nameID) => _textures.TryGetValue(nameID, out var value) ? value : null;
 
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
+        // Nothing here reads a material's keywords, so they are not kept.
+        public void DisableKeyword(string keyword)
+        {
+        }
 
         // Instantiate(material) clones memberwise; the clone gets its own tables.
         internal override void AfterClone(Dictionary<Object, Object> map)
@@ -77,7 +76,6 @@ namespace UnityEngine
             _floats = new Dictionary<int, float>(_floats);
             _colors = new Dictionary<int, Color>(_colors);
             _textures = new Dictionary<int, Texture>(_textures);
-            _keywords = new HashSet<string>(_keywords);
         }
     }
 }

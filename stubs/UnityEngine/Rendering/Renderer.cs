@@ -5,9 +5,7 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode
     {
-        Off,
         On,
-        TwoSided,
         ShadowsOnly,
     }
 }

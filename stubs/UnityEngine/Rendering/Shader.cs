@@ -28,7 +28,6 @@ namespace UnityEngine
             }
         }
 
-        // A live shader of that name, or null as in Unity when none is loaded.
         public static Shader Find(string name)
         {
             foreach (var shader in LiveOf<Shader>())
