@@ -36,6 +36,22 @@ namespace evderix.Tests.Mimic
             return away.normalized;
         }
 
+        // The local player steps back that far, to a spot with a clear view of it, and faces it.
+        static void StandInView(MimicBrain brain, float distance)
+        {
+            var away = Away(brain);
+            for (int turn = 0; turn < 360; turn += 15)
+            {
+                var at = brain.transform.position + Quaternion.Euler(0f, turn, 0f) * away * distance;
+                if (Physics.Linecast(at + Vector3.up * 1.6f, Chest(brain), MimicBrain.SeeMask, QueryTriggerInteraction.Ignore))
+                    continue;
+                Me.transform.position = at;
+                Face(Me.transform, brain.transform.position);
+                return;
+            }
+            Assert.Fail("no spot in view");
+        }
+
         [Fact]
         public void OutOfReachItLeavesAndALungeThatFallsShortMisses()
         {
@@ -45,7 +61,7 @@ namespace evderix.Tests.Mimic
             string log = TestWorld.Output(() =>
             {
                 StayCloseUntilWarned(brain);
-                Me.transform.position = brain.transform.position + Away(brain) * 7f;
+                StandInView(brain, 7f);
                 Program.Run(1.5f);
                 Assert.True(brain != null);
                 Me.transform.rotation = Quaternion.Euler(0f, Me.transform.eulerAngles.y + 180f, 0f);
