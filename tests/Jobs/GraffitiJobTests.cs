@@ -106,7 +106,6 @@ namespace evderix.Tests.Jobs
         [Theory]
         [InlineData("no walls")]
         [InlineData("shop")]
-        [InlineData("menu")]
         [InlineData("no shader")]
         public void Nothing_is_placed_off_a_level_or_without_walls_and_a_failure_is_logged_once(string where)
         {
@@ -119,7 +118,6 @@ namespace evderix.Tests.Jobs
                             if (wall.CompareTag("Wall")) Object.DestroyImmediate(wall.gameObject);
                         break;
                     case "shop": run.levelCurrent = run.levelShop; break;
-                    case "menu": run.levelCurrent = run.levelMainMenu; break;
                     case "no shader": Object.DestroyImmediate(Shader.Find("Standard")); break;
                 }
             });

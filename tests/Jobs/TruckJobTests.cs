@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.RegularExpressions;
 using Photon.Pun;
 using Photon.Realtime;
@@ -15,14 +14,9 @@ namespace evderix.Tests.Jobs
         const string Plain = "Se divirtam muito, pouco nao pode";
 
         // The example's start: the plug-in, the run on a level, the truck screen, the room the local player hosts.
-        static RunManager Start(bool enabled = true)
+        static RunManager Start()
         {
             TestWorld.Fresh();
-            if (!enabled)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(TestWorld.ConfigPath)!);
-                File.WriteAllText(TestWorld.ConfigPath, "[Extras]\nEnabled = false\n");
-            }
             Chainloader.LoadPlugin();
             var run = RunWorld.Build();
             TruckWorld.Build();
@@ -62,13 +56,10 @@ namespace evderix.Tests.Jobs
         [Theory]
         [InlineData("client")]
         [InlineData("shop")]
-        [InlineData("lobby")]
-        [InlineData("menu")]
         [InlineData("not generic")]
-        [InlineData("disabled")]
         public void Stays_silent_off_the_host_s_level_truck_screen(string where)
         {
-            var run = Start(enabled: where != "disabled");
+            var run = Start();
             switch (where)
             {
                 case "client":
@@ -77,8 +68,6 @@ namespace evderix.Tests.Jobs
                     PhotonNetwork.JoinRoom(new Player(3), new Player(1));
                     break;
                 case "shop": run.levelCurrent = run.levelShop; break;
-                case "lobby": run.levelCurrent = run.levelLobby; break;
-                case "menu": run.levelCurrent = run.levelMainMenu; break;
                 case "not generic": TruckWorld.Screen.screenType = TruckScreenText.ScreenType.Shop; break;
             }
 

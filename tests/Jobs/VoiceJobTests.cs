@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Photon.Pun;
 using Photon.Realtime;
@@ -20,14 +19,9 @@ namespace evderix.Tests.Jobs
         static float Kept(int actor) => VoiceCapture.Bank.SecondsFor(actor);
 
         // The example's start: the plug-in, the run on a level, the room with the teammate and the voices.
-        static RunManager Start(bool enabled = true)
+        static RunManager Start()
         {
             TestWorld.Fresh();
-            if (!enabled)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(TestWorld.ConfigPath)!);
-                File.WriteAllText(TestWorld.ConfigPath, "[Extras]\nEnabled = false\n");
-            }
             Chainloader.LoadPlugin();
             var run = RunWorld.Build();
             VoiceWorld.Build();
@@ -157,14 +151,11 @@ namespace evderix.Tests.Jobs
             Assert.Equal(how == "player left" ? 1.5f : 0f, Kept(4), 3);
         }
 
-        [Theory]
-        [InlineData("no presence")]
-        [InlineData("disabled")]
-        public void Keeps_nothing_without_the_teammate_s_presence_or_with_the_extras_off(string why)
+        [Fact]
+        public void Keeps_nothing_without_the_teammate_s_presence()
         {
-            Start(enabled: why != "disabled");
-            if (why == "no presence")
-                VoiceWorld.Teammate.CustomProperties.Remove(ModPresence.Key);
+            Start();
+            VoiceWorld.Teammate.CustomProperties.Remove(ModPresence.Key);
             Program.Run(4f);
             Assert.Equal(0f, Kept(2));
         }

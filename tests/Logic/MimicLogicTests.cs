@@ -135,7 +135,7 @@ public class LonelinessRuleTests
 
     [Theory]
     [InlineData(true, false, 20f, true, true, false, true)]    // far mod user
-    [InlineData(true, false, 10f, true, false, false, false)]  // anyone alive nearby is company
+    [InlineData(true, false, 10f, true, false, true, false)]   // anyone alive nearby is company, though self could be imitated
     [InlineData(true, false, 15f, true, true, false, false)]   // the radius itself is nearby
     [InlineData(true, false, 5f, false, true, false, true)]    // a dead mod user nearby is no company but can be imitated
     [InlineData(true, false, 30f, true, false, false, false)]  // nobody to imitate

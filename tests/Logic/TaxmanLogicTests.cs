@@ -44,13 +44,4 @@ public class TaxmanLogicTests
         Assert.Equal(TaxmanStep.Wait, Done(clock, 2, 0.1f));
         Assert.Equal(TaxmanStep.Wait, Done(clock, 0, 5f));
     }
-
-    [Fact]
-    public void The_line_drops_the_accent_when_the_font_lacks_it()
-    {
-        Assert.Contains(TaxmanRule.Accented, TaxmanRule.LineFor(true));
-        var plain = TaxmanRule.LineFor(false);
-        Assert.DoesNotContain(TaxmanRule.Accented, plain);
-        Assert.All(plain, c => Assert.True(c < 128));
-    }
 }

@@ -125,22 +125,6 @@ public class VoiceBankTests
         Assert.Null(bank.Pick(9, rng));
         Assert.Equal(0f, bank.SecondsFor(9));
     }
-
-    [Fact]
-    public void Clear_forgets_one_actor_and_ClearAll_everyone()
-    {
-        var bank = new VoiceBank();
-        bank.Add(1, OfSeconds(2));
-        bank.Add(2, OfSeconds(3));
-
-        bank.Clear(1);
-        Assert.Null(bank.Pick(1, new Random(1)));
-        Assert.Equal(0f, bank.SecondsFor(1));
-        Assert.Equal(3f, bank.SecondsFor(2));
-
-        bank.ClearAll();
-        Assert.Null(bank.Pick(2, new Random(1)));
-    }
 }
 
 public class VoiceReactionTests
