@@ -41,8 +41,6 @@ namespace UnityEngine
             set => _hideFlags = value;
         }
 
-        public override string ToString() => Destroyed ? "null" : $"{_name} ({GetType().Name})";
-
         public override bool Equals(object other) => ReferenceEquals(this, other);
 
         public override int GetHashCode() => _id;

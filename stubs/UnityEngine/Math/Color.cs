@@ -59,24 +59,17 @@ namespace UnityEngine
     // over 0..1 and held flat beyond the first and last key. A new gradient is opaque white.
     public class Gradient
     {
-        private GradientColorKey[] _colorKeys =
+        private readonly GradientColorKey[] _colorKeys =
         {
             new GradientColorKey(new Color(1f, 1f, 1f), 0f),
             new GradientColorKey(new Color(1f, 1f, 1f), 1f),
         };
 
-        private GradientAlphaKey[] _alphaKeys =
+        private readonly GradientAlphaKey[] _alphaKeys =
         {
             new GradientAlphaKey(1f, 0f),
             new GradientAlphaKey(1f, 1f),
         };
-
-        // The host's way to give a gradient keys; nothing in this world does yet.
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
-        {
-            _colorKeys = Sorted(colorKeys, k => k.time);
-            _alphaKeys = Sorted(alphaKeys, k => k.time);
-        }
 
         public Color Evaluate(float time)
         {
@@ -94,13 +87,6 @@ namespace UnityEngine
                 colour.a = Mathf.Lerp(_alphaKeys[low].alpha, _alphaKeys[high].alpha, t);
             }
             return colour;
-        }
-
-        private static T[] Sorted<T>(T[] keys, Func<T, float> timeOf)
-        {
-            T[] copy = keys == null ? Array.Empty<T>() : (T[])keys.Clone();
-            // A stable sort, so keys at the same time keep their order.
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OrderBy(copy, timeOf));
         }
 
         // The keys on either side of time (the same key twice beyond the ends) and how far between.

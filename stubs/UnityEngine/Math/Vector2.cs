@@ -11,7 +11,5 @@ namespace UnityEngine
             this.x = x;
             this.y = y;
         }
-
-        public override string ToString() => $"({x:F2}, {y:F2})";
     }
 }
