@@ -1,7 +1,7 @@
 namespace evderix.Mimic;
 
 // Why a mimic went away.
-public enum VanishReason
+internal enum VanishReason
 {
     LevelEnd,
     VictimGone,

@@ -1,7 +1,7 @@
 namespace evderix.Graffiti.Logic;
 
-// Counts why wall spots were turned down in one scan, so a level with no graffiti can be
-// explained. Plain fields, since the scan only increments them.
+// Counts, for one scan, the rays cast and the wall spots turned down, by the reason each was
+// turned down. Plain fields, since the scan only increments them.
 public sealed class WallScanStats
 {
     public int Rays;
