@@ -289,7 +289,7 @@ namespace evderix.Mimic
                 // The first assignment only finds the roll that faces the body's up. Only its z
                 // angle is kept; x and y are taken back from the stored rotation.
                 eyelids.localRotation = Quaternion.LookRotation(eyelids.forward, bodyRoot.up);
-                eyelids.localRotation = Quaternion.Euler(original.x, original.y, eyelids.localRotation.eulerAngles.z);
+                eyelids.localRotation = Quaternion.Euler(original.eulerAngles.x, original.eulerAngles.y, eyelids.localRotation.eulerAngles.z);
             }
         }
 

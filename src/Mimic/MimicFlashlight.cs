@@ -313,7 +313,7 @@ namespace evderix.Mimic
             Vector3 from = look.position;
             Vector3 desired = (Physics.Raycast(from, look.forward, out RaycastHit hit, AimDistance, MimicBrain.VisionMask, QueryTriggerInteraction.Ignore)
                 ? hit.point
-                : from + look.forward * AimSpeed) - light.position;
+                : from + look.forward * AimDistance) - light.position;
             // A near-zero vector would make LookRotation invalid, so the current forward is kept
             // instead.
             if (desired.sqrMagnitude < 0.0001f)

@@ -61,6 +61,12 @@ namespace evderix.Tests.Mimic
             string log = TestWorld.Output(() =>
             {
                 StayCloseUntilWarned(brain);
+                // The angry face re-levels the eyelid holders' roll only; their pitch and yaw stay.
+                var lids = Array.Find(brain.GetComponentsInChildren<Transform>(), t => t.name == "Eyelids Left");
+                lids.localRotation = Quaternion.Euler(10f, 20f, 0f);
+                Program.Run(Program.Frame);
+                Assert.Equal(10f, lids.localEulerAngles.x, 0.01f);
+                Assert.Equal(20f, lids.localEulerAngles.y, 0.01f);
                 StandInView(brain, 7f);
                 Program.Run(1.5f);
                 Assert.True(brain != null);
