@@ -71,8 +71,7 @@ namespace evderix.Mimic
                 if (clip == null) continue;
                 // Clips found here have no source Sound, so they play with default settings.
                 if (Array.IndexOf(Names, clip.name) < 0 || byName.ContainsKey(clip.name)) continue;
-                string baked = "";
-                byName[clip.name] = new Found(clip, null, baked);
+                byName[clip.name] = new Found(clip, null, "");
             }
 
             // The enemy prefabs are searched while candidates are missing; without an
@@ -214,8 +213,7 @@ namespace evderix.Mimic
             // The first clip found for a name is kept, so search order sets which source Sound is
             // used.
             if (clip == null || Array.IndexOf(Names, clip.name) < 0 || byName.ContainsKey(clip.name)) return;
-            string baked = "";
-            byName[clip.name] = new Found(clip, from, baked);
+            byName[clip.name] = new Found(clip, from, "");
         }
 
         sealed class Found

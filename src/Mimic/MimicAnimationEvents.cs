@@ -1,10 +1,4 @@
-using System;
-using HarmonyLib;
-using REPOLib.Modules;
 using UnityEngine;
-using UnityEngine.AI;
-using UnityEngine.Audio;
-using Object = UnityEngine.Object;
 
 namespace evderix.Mimic
 {

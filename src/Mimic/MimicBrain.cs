@@ -147,7 +147,7 @@ internal sealed class MimicBrain : MonoBehaviour
 	private int _seenMask;    // без переносимых предметов
 	private float _doorCheck;
 	private float _doorLogAt;
-	private MimicBrain.Mode _mode;
+	private Mode _mode;
 	private float _modeTime;						// сколько в текущем режиме
 	private float _modeDuration;					// лимит режима, секунд
 	private float _speedFactor;
@@ -425,11 +425,11 @@ internal sealed class MimicBrain : MonoBehaviour
 			? Materials.Instance.LayerMask.value
 			: LayerMask.GetMask("Default");
 		_floorMask = floor & ~(1 << _ownLayer);
-		var joggingDip = FloorOffset();
+		var floorOffset = FloorOffset();
 		// The initial floor offset is clamped to ±0.3 m, so a far floor never pulls the body
 		// through geometry.
-		_bodyYOffset = joggingDip.HasValue
-			? Mathf.Clamp(joggingDip.Value, -FloorSnapLimit, FloorSnapLimit)
+		_bodyYOffset = floorOffset.HasValue
+			? Mathf.Clamp(floorOffset.Value, -FloorSnapLimit, FloorSnapLimit)
 			: 0f;
 		trans.localPosition = new Vector3(0f, _bodyYOffset, 0f);
 
@@ -726,13 +726,12 @@ internal sealed class MimicBrain : MonoBehaviour
 		// is within 1.2 m or time runs out.
 		if (distance > LungeHitDistance && _modeTime < LungeMaxTime) { _agent.SetDestination(victimPosition); return; }
 
-		string why = "";
 		// After the run ends, the victim must be within 2 m with a clear line, or the attack
 		// counts as a miss.
-		if (distance > StrikeReach) { Miss(distance, why); return; }
+		if (distance > StrikeReach) { Miss(distance, ""); return; }
 		if (!ClearLineToVictim())
 		{
-			Miss(distance, why); return;
+			Miss(distance, ""); return;
 		}
 		Strike(distance);
 	}
@@ -750,7 +749,7 @@ internal sealed class MimicBrain : MonoBehaviour
 		var victim = Victim;
 		// Damage and tumble are applied only on the victim's own client. On other clients the
 		// lunge ends the same way as a miss.
-		if (!victim.isLocal) { string why = ""; Miss(distance, why); return; }
+		if (!victim.isLocal) { Miss(distance, ""); return; }
 		var health = victim.playerHealth;
 
 		// Кувырок от монстра, с подбросом вверх.
@@ -921,8 +920,7 @@ internal sealed class MimicBrain : MonoBehaviour
 		// A shot counts when its segment comes within radius + 0.05 m of the capsule's axis.
 		if (SegmentDistance(center - axis * half, center + axis * half, from, to)
 			> probe.radius + BulletMargin) return;
-		string what = "";
-		Touch(what);
+		Touch("");
 	}
 
 	internal static void InstallPatches(Harmony harmony)
@@ -1225,7 +1223,7 @@ internal sealed class MimicBrain : MonoBehaviour
 			// The path may wind. For example, a 4 m straight hop allows 8 m, a 1 m hop allows 5 m,
 			// and pulling in over 8 m allows 26 m.
 			float maxLength = pulling ? straight * 2f + 10f : Mathf.Max(straight * 2f, straight + 4f);
-			if (PathOk(position, hitPosition, maxLength, hasVictim ? (Vector3?)victimPoint : null))
+			if (PathOk(position, hitPosition, maxLength, hasVictim ? victimPoint : null))
 			{
 				target = hitPosition;
 				return true;
@@ -1593,12 +1591,11 @@ internal sealed class MimicBrain : MonoBehaviour
 		// pending vanish.
 		bool candidate = hasVictim && Victim.isLocal && _mode != Mode.Warning && _mode != Mode.Lunge && !_pendingVanish.HasValue;
 		bool talking = candidate && VictimTalking();
-		string refused = "";
 		switch (_reaction.Tick(deltaTime, talking, distance, candidate))
 		{
 			case VoiceReactionChange.Started: StartReaction(distance); break;
-			case VoiceReactionChange.Ended: EndReaction(refused); break;
-			case VoiceReactionChange.Cancelled: EndReaction(refused); break;
+			case VoiceReactionChange.Ended: EndReaction(""); break;
+			case VoiceReactionChange.Cancelled: EndReaction(""); break;
 		}
 	}
 
@@ -1624,12 +1621,12 @@ internal sealed class MimicBrain : MonoBehaviour
 
 		// The needed head movement uses the same clamps as LateTick, ±80° yaw and -20..25° pitch,
 		// so the speed matches the distance actually travelled.
-		float throwingYaw = Mathf.Abs(Mathf.Clamp(Mathf.DeltaAngle(_bodyYaw, toYaw), -80f, 80f) - _headYaw);
-		float throwingPitch = Mathf.Abs(Mathf.Clamp(toPitch, -20f, 25f) - _headPitch);
+		float yawGap = Mathf.Abs(Mathf.Clamp(Mathf.DeltaAngle(_bodyYaw, toYaw), -HeadYawLimit, HeadYawLimit) - _headYaw);
+		float pitchGap = Mathf.Abs(Mathf.Clamp(toPitch, -20f, 25f) - _headPitch);
 		// The speed lets the head close the gap in 0.3 s, but never below normal speed. For
 		// example, a 90° gap gives 300°/s.
-		_reactYawSpeed = Mathf.Max(160f, throwingYaw / 0.3f);
-		_reactPitchSpeed = Mathf.Max(60f, throwingPitch / 0.3f);
+		_reactYawSpeed = Mathf.Max(HeadYawSpeed, yawGap / 0.3f);
+		_reactPitchSpeed = Mathf.Max(HeadPitchSpeed, pitchGap / 0.3f);
 	}
 
 	/// <summary>Конец реакции: обычный выбор взгляда, жертву какое-то время не разглядывать.</summary>

@@ -337,7 +337,7 @@ namespace evderix.Mimic
             var filter = new UnityEngine.AI.NavMeshQueryFilter
             {
                 agentTypeID = level.NavMeshSurface.agentTypeID,
-                areaMask = -1,
+                areaMask = UnityEngine.AI.NavMesh.AllAreas,
             };
             Vector3 victimPosition = victim.transform.position;
             // The victim's own position is snapped to the navmesh first; without that, no

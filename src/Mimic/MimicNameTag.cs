@@ -203,14 +203,14 @@ namespace evderix.Mimic
                                  ? _target.bounds.center
                                  : hit.point;
 
-                Vector3 send = from - hitPoint;
+                Vector3 toCamera = from - hitPoint;
                 // Players and the figure's own layer are left out so that only real obstructions
                 // between camera and figure block the view.
                 LayerMask mask = SemiFunc.LayerMaskGetVisionObstruct()
                                & ~LayerMask.GetMask("Player")
                                & ~(1 << _target.gameObject.layer);
 
-                if (!Physics.Raycast(hitPoint, send, send.magnitude, mask, QueryTriggerInteraction.Collide))
+                if (!Physics.Raycast(hitPoint, toCamera, toCamera.magnitude, mask, QueryTriggerInteraction.Collide))
                     return true;
             }
 

@@ -21,7 +21,7 @@ namespace evderix.Mimic
         private const int LoudnessWindow = 1024;
 
         /// <summary>
-        /// Never read; 0.5 is written directly wherever a volume is set.
+        /// The voice's volume before the imitated player's microphone multiplier.
         /// </summary>
         private const float VoiceGain = 0.5f;
 
@@ -103,8 +103,7 @@ namespace evderix.Mimic
             // voice.
             AudioLowPassLogic lowPass = _lowPass;
 
-            PlayerVoiceChat colleague = imitatedVoice;
-            AudioLowPassLogic donor = colleague.lowPassLogic;
+            AudioLowPassLogic donor = imitatedVoice.lowPassLogic;
             if (donor != null)
             {
                 lowPass.HasCustomVolume = donor.HasCustomVolume;
@@ -127,11 +126,11 @@ namespace evderix.Mimic
 
             // The multiplier was refreshed from the imitated player's microphone setting by
             // CopyFromColleague just above.
-            _source.volume = 0.5f * _multiplier;
+            _source.volume = VoiceGain * _multiplier;
 
             lowPass.Fetch = true;
             lowPass.Setup();
-            lowPass.Volume = 0.5f * _multiplier;
+            lowPass.Volume = VoiceGain * _multiplier;
             _filter.cutoffFrequency = lowPass.LowPassMax;
 
             // AudioManager の一覧に入っていなければ加える
@@ -163,7 +162,7 @@ namespace evderix.Mimic
                 _lowPass.Setup();
             }
 
-            _lowPass.Volume = 0.5f * _multiplier;
+            _lowPass.Volume = VoiceGain * _multiplier;
 
             // The phrase samples are cloned so that the fades, and later StopSpeaking edits, never
             // change the caller's array.
@@ -260,7 +259,7 @@ namespace evderix.Mimic
             if (_imitated != null)
                 _multiplier = Mathf.Max(0f, _imitated.microphoneVolumeMultiplier);
 
-            _lowPass.Volume = 0.5f * _multiplier;
+            _lowPass.Volume = VoiceGain * _multiplier;
 
             if (_clip == null)
             {

@@ -111,8 +111,7 @@ internal static class VoiceCapture
                 ModPresence.Publish();
         }
 
-        // The cast uses Unity's null check, so a destroyed RunManager counts as missing.
-        var inMenu = (UnityEngine.Object)RunManager.instance != null && SemiFunc.IsMainMenu();
+        var inMenu = RunManager.instance != null && SemiFunc.IsMainMenu();
         // Clears only on entering the menu, not on every frame spent there.
         if (inMenu && !_wasMainMenu)
             ClearCore("main menu");

@@ -117,7 +117,7 @@ public sealed class LonelinessRule
         // Only an alive colleague nearby ends being alone. Someone else in the room must run the
         // mod, dead or alive, or there is nobody to imitate.
         // The local player counts when they run the mod themselves in the debug mode.
-        var modUserNearby = _allowSelf && me.HasMod;
+        var someoneToImitate = _allowSelf && me.HasMod;
         foreach (var p in players)
         {
             if (p.IsLocal)
@@ -127,10 +127,10 @@ public sealed class LonelinessRule
                 return false;
             // A far or dead mod user still counts toward there being someone to imitate.
             if (p.HasMod)
-                modUserNearby = true;
+                someoneToImitate = true;
         }
 
-        return modUserNearby;
+        return someoneToImitate;
     }
 
     private static bool TryFindLocal(IReadOnlyList<PlayerSnapshot> players, out PlayerSnapshot local)
