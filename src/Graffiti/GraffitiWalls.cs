@@ -18,10 +18,10 @@ internal static class GraffitiWalls
 
     static readonly Vector3[] Directions =
     [
-        new Vector3(1f, 0f, 0f), new Vector3(0.70710678f, 0f, 0.70710678f),
-        new Vector3(0f, 0f, 1f), new Vector3(-0.70710678f, 0f, 0.70710678f),
-        new Vector3(-1f, 0f, 0f), new Vector3(-0.70710678f, 0f, -0.70710678f),
-        new Vector3(0f, 0f, -1f), new Vector3(0.70710678f, 0f, -0.70710678f)
+        new Vector3(1f, 0f, 0f), new Vector3(Diagonal, 0f, Diagonal),
+        new Vector3(0f, 0f, 1f), new Vector3(-Diagonal, 0f, Diagonal),
+        new Vector3(-1f, 0f, 0f), new Vector3(-Diagonal, 0f, -Diagonal),
+        new Vector3(0f, 0f, -1f), new Vector3(Diagonal, 0f, -Diagonal)
     ];
 
     sealed class Pass(in WallArea area, WallLookup lookup, WallScanStats stats)

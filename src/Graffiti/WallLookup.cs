@@ -27,7 +27,7 @@ internal sealed class WallLookup(UnityEngine.Transform stopAt)
     // Visible if the bounds of an enabled renderer that isn't shadows-only cover the point
     public bool IsVisibleAt(UnityEngine.Collider collider, UnityEngine.Vector3 point)
     {
-        var o = new System.Numerics.Vector3(point.x, point.y, point.z);
+        var o = ToNumerics(point);
         var t = collider.transform;
         for (var level = 0; level <= MaxLevels && t != null && t != _stopAt; t = t.parent, level++)
         {
@@ -35,9 +35,7 @@ internal sealed class WallLookup(UnityEngine.Transform stopAt)
             for (var i = 0; i < bounds.Length; i++)
             {
                 var b = bounds[i];
-                var c = new System.Numerics.Vector3(b.center.x, b.center.y, b.center.z);
-                var e = new System.Numerics.Vector3(b.extents.x, b.extents.y, b.extents.z);
-                if (WallProbe.InBox(o, c, e)) return true;
+                if (WallProbe.InBox(o, ToNumerics(b.center), ToNumerics(b.extents))) return true;
             }
         }
 

@@ -31,7 +31,7 @@ namespace evderix.Valuables
                     // Bits 0, 1 and 2 of i pick the sign on x, y and z, so i from 0 to 7 visits
                     // every corner once; i = 5 gives (+x, -y, +z).
                     UnityEngine.Vector3 corner = local.center +
-                        UnityEngine.Vector3.Scale(local.extents, new UnityEngine.Vector3(i == 0 || (i & 1) == 0 ? -1 : 1, i == 0 || (i & 2) == 0 ? -1 : 1, i == 0 || (i & 4) == 0 ? -1 : 1));
+                        UnityEngine.Vector3.Scale(local.extents, new UnityEngine.Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
                     UnityEngine.Vector3 inRoot = toRootForPart.MultiplyPoint3x4(corner);
                     // The first corner seeds the box at zero size, so the default bounds at the
                     // origin never enter the union.

@@ -116,12 +116,12 @@ namespace evderix.Valuables
             System.Collections.Generic.List<UnityEngine.GameObject> oldColliders = prefab.GetComponentsInChildren<UnityEngine.Collider>(true)
                 .Where(c => !c.isTrigger).Select(c => c.gameObject).Distinct().ToList();
             // The template's box collider is cloned for every placement.
-            UnityEngine.GameObject facet = oldColliders.First(go => go.GetComponent<PhysGrabObjectBoxCollider>() != null);
+            UnityEngine.GameObject templateBox = oldColliders.First(go => go.GetComponent<PhysGrabObjectBoxCollider>() != null);
             foreach (UnityEngine.Bounds placement in boxes)
             {
-                // Each clone is made before the originals are destroyed, since facet is one of
-                // them.
-                UnityEngine.GameObject part = UnityEngine.Object.Instantiate(facet, facet.transform.parent);
+                // Each clone is made before the originals are destroyed, since templateBox is one
+                // of them.
+                UnityEngine.GameObject part = UnityEngine.Object.Instantiate(templateBox, templateBox.transform.parent);
                 part.name = "Valuable Collider";
                 RootSpace.Place(part.transform, root, offset + placement.center);
                 UnityEngine.BoxCollider box = part.GetComponent<UnityEngine.BoxCollider>();
@@ -130,7 +130,7 @@ namespace evderix.Valuables
                 box.center = UnityEngine.Vector3.zero;
                 box.size = placement.size;
             }
-            foreach (UnityEngine.GameObject placement in oldColliders) UnityEngine.Object.DestroyImmediate(placement);
+            foreach (UnityEngine.GameObject oldCollider in oldColliders) UnityEngine.Object.DestroyImmediate(oldCollider);
             // The collider list is emptied so no destroyed collider stays in it.
             prefab.GetComponent<PhysGrabObject>().colliders.Clear();
         }
